@@ -211,29 +211,27 @@ namespace DocxServ
         }
 
         /// <summary>
-        /// Opens the file for reading, loads it fully into memory, then recreates the same path for
-        /// writing; the read stream is still open when FileMode.Create runs, so this relies on the
-        /// read and write handles being allowed to share the file.
+        /// Opens the file for reading and loads it fully into memory, then recreates the same path
+        /// for writing; both streams are closed even when loading, a callback or writing throws.
         /// </summary>
         public void WriteToPublicationOfResult(string SavePath)
         {
-            FileStream stream = new FileStream(SavePath, FileMode.Open, FileAccess.Read);
-            XWPFDocument document = new XWPFDocument(stream);
+            XWPFDocument document;
+            using(FileStream stream = new FileStream(SavePath, FileMode.Open, FileAccess.Read))
+            {
+                document = new XWPFDocument(stream);
+            }
 
             // Table cells are processed before body paragraphs; document.Paragraphs holds only
             // body-level paragraphs, so cell text is reached only through ReplaceTablesEx.
             ReplaceTablesEx(document);
             ReplaceKeyWords(document.Paragraphs);
 
-            FileStream savaFileStream = new FileStream(SavePath, FileMode.Create);
-            document.Write(savaFileStream);
-
             //关闭流
-            stream.Close();
-            stream.Dispose();
-
-            savaFileStream.Close();
-            savaFileStream.Dispose();
+            using(FileStream savaFileStream = new FileStream(SavePath, FileMode.Create))
+            {
+                document.Write(savaFileStream);
+            }
         }
 
         /// <summary>
@@ -376,14 +374,15 @@ namespace DocxServ
                         if(CallBackIntf != null)
                             CallBackIntf.AddProgress();
 
-                        // A failed replacement is ignored and the remaining expressions in the
-                        // paragraph are still processed.
+                        // A failed replacement is passed on to the caller, so the file is not
+                        // rewritten with the expression left in it.
                         try
                         {
                             paragraph.ReplaceText(oldStr, newStr);
                         }
                         catch(Exception e)
                         {
+                            throw;
                         }
                     }
                 }
