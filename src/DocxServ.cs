@@ -376,14 +376,7 @@ namespace DocxServ
 
                         // A failed replacement is passed on to the caller, so the file is not
                         // rewritten with the expression left in it.
-                        try
-                        {
-                            paragraph.ReplaceText(oldStr, newStr);
-                        }
-                        catch(Exception e)
-                        {
-                            throw;
-                        }
+                        paragraph.ReplaceText(oldStr, newStr);
                     }
                 }
             }
