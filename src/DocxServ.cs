@@ -275,7 +275,6 @@ namespace DocxServ
                 string srcString = paragraph.ParagraphText;
                 string tmpString = srcString.ToLower();
 
-                int startIndex = 0;
                 while (true)
                 {
                     int findIndex = tmpString.IndexOf(cExpBgn);
@@ -285,8 +284,6 @@ namespace DocxServ
                         break;
                     }
 
-                    int realIndex = findIndex + startIndex;
-
                     // Keeps the original-case "exp(" so the search string passed to ReplaceText
                     // matches the paragraph exactly.
                     string getExpBegin = srcString.Substring(findIndex, cExpBgn.Length);
@@ -294,7 +291,6 @@ namespace DocxServ
                     // stay aligned.
                     tmpString = tmpString.Remove(0, findIndex + cExpBgn.Length );
                     srcString = srcString.Remove(0, findIndex + cExpBgn.Length );
-                    startIndex = startIndex + findIndex + cExpBgn.Length ;
 
                     int endIndex = 0;
                     int tempDocLen = tmpString.Length;
@@ -345,13 +341,12 @@ namespace DocxServ
                     }
 
                     expList.Add(getExpStr);
-                    tmpStrList.Add(getExpBegin + getExpStr + ")");
+                    tmpStrList.Add(getExpBegin + getExpStr + cExpEnd);
 
                     // Skips past the closing parenthesis so the next search starts after this
                     // expression.
                     tmpString = tmpString.Substring(endIndex+1);
                     srcString = srcString.Substring(endIndex+1);
-                    startIndex = startIndex + endIndex ;
                 }
 
                 if(expList.Count > 0)
